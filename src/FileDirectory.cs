@@ -19,12 +19,12 @@ namespace AutoUpgradeUtils
         {
             bool rtResult = false;
             string strFolder = string.Empty;
-            string[] arryDot = path.Split('\\');
+            string[] arryDot = path.Split(Path.DirectorySeparatorChar);
             if (arryDot[arryDot.Length - 1].Contains("."))
             {
                 for (int i = 0; i < arryDot.Length - 1; i++)
                 {
-                    strFolder += arryDot[i] + "\\";
+                    strFolder += arryDot[i] + Path.DirectorySeparatorChar;
                 }
             }
             else
@@ -53,9 +53,9 @@ namespace AutoUpgradeUtils
                 for (int i = 0; i < subPaths.Length; i++)
                 {
                     string subDir = subPaths[i];
-                    if (subDir.Contains("\\"))
+                    if (subDir.Contains(Path.DirectorySeparatorChar.ToString()))
                     {
-                        int start = (subDir.LastIndexOf('\\') + 1);
+                        int start = (subDir.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                         list.Add(subDir.Substring(start, subDir.Length - start));
                     }
                     else

@@ -360,7 +360,7 @@ namespace AutoUpgradeUtils
             if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["upgradeServer"])
                 && !System.Configuration.ConfigurationManager.AppSettings["upgradeServer"].Contains("www.update-server.example:8082"))
             {
-                finishServerUrl = "192.168.0.47:9001/fbs/api/update/pubapi/notifyupdatefinished";
+                finishServerUrl = (string.IsNullOrEmpty(ConfigurationManager.AppSettings["finishServer"]) ? "192.168.0.47:9001" : ConfigurationManager.AppSettings["finishServer"]) + "/fbs/api/update/pubapi/notifyupdatefinished";
             }                   
                url = string.Format("http://{0}?deviceid={1}", finishServerUrl, monitorId);
 
@@ -378,7 +378,7 @@ namespace AutoUpgradeUtils
                 if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["upgradeServer"])
                     && !System.Configuration.ConfigurationManager.AppSettings["upgradeServer"].Contains("www.update-server.example:8082"))
                 {
-                    finishServerUrl = "10.20.1.47:9001/fbs/api/update/pubapi/notifyupdatefinished_new";
+                    finishServerUrl = (string.IsNullOrEmpty(ConfigurationManager.AppSettings["finishServer"]) ? "10.20.1.47:9001" : ConfigurationManager.AppSettings["finishServer"]) + "/fbs/api/update/pubapi/notifyupdatefinished_new";
                 }
                 url = string.Format("http://{0}?deviceid={1}&updatePkgId={2}&userid={3}", finishServerUrl, monitorId, updatePkgId, userid);
                                                                                                                                 
