@@ -31,7 +31,7 @@ namespace AutoUpgradeUtils
             {
                 strFolder = path;
             }
-            if (!File.Exists(strFolder))
+            if (strFolder != string.Empty && !File.Exists(strFolder))
             {
                 Directory.CreateDirectory(strFolder);
             }
@@ -80,7 +80,7 @@ namespace AutoUpgradeUtils
 
             if (!Directory.Exists(toDir))
             {
-                CreateFolderPath(toDir);
+                Directory.CreateDirectory(toDir);
             }
 
             string[] files = Directory.GetFiles(fromDir);

@@ -324,7 +324,7 @@ namespace AutoUpgradeUtils
             }
             foreach (var kp in checkUpdateParam) 
             {
-                url += string.Format("&{0}={1}", kp.Key, kp.Value.ToString());
+                url += string.Format("&{0}={1}", kp.Key, Uri.EscapeDataString(Convert.ToString(kp.Value)));
             }
             url = string.Format("http://{0}?type={1}&versioncode={2}&isPub={3}&deviceid={4}{5}",
                 checkServerUrl, currentVersionInfo.ClientType, currentVersionInfo.VersionCode, currentVersionInfo.IsPub,
@@ -429,6 +429,13 @@ namespace AutoUpgradeUtils
             XmlAttribute clientTypeAttr = doc.CreateAttribute("type");
             clientTypeAttr.Value = versionInfo.ClientType;
             updateres_api.Attributes.Append(clientTypeAttr);
+
+            if (!string.IsNullOrEmpty(versionInfo.ClientVersionId))
+            {
+                XmlAttribute clientVersionIdAttr = doc.CreateAttribute("clientVersionId");
+                clientVersionIdAttr.Value = versionInfo.ClientVersionId;
+                updateres_api.Attributes.Append(clientVersionIdAttr);
+            }
 
             if (!string.IsNullOrEmpty(versionInfo.IsPub))
             {
@@ -751,6 +758,7 @@ namespace AutoUpgradeUtils
             catch (Exception ex)
             {
                 Logger.Logger.GetLogger(typeof(VersionInfo)).Error(ex);
+                rtMVersion = null;
             }
 
             return rtMVersion;
@@ -770,10 +778,12 @@ namespace AutoUpgradeUtils
                  HttpWebRequest myRequest = (HttpWebRequest)System.Net.WebRequest.Create(Url);
                  myRequest.Timeout = 30000;
                  myRequest.Headers.Set("Pragma", "no-cache");
-                 HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
-                 Stream streamResponse = myResponse.GetResponseStream();
-                 StreamReader streamRead = new StreamReader(streamResponse, Encoding.UTF8);
-                 strContent = streamRead.ReadToEnd();
+                 using (HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse())
+                 using (Stream streamResponse = myResponse.GetResponseStream())
+                 using (StreamReader streamRead = new StreamReader(streamResponse, Encoding.UTF8))
+                 {
+                     strContent = streamRead.ReadToEnd();
+                 }
              }
              catch (Exception ex)
              {

@@ -32,6 +32,7 @@ namespace AutoUpgradeUtils.Tests
             FileDirectory.CreateFolderPath(Path.Combine(root, "c", "d", "configuration.xml"));
             Assert.True(Directory.Exists(Path.Combine(root, "c", "d")));
             Assert.False(Directory.Exists(Path.Combine(root, "c", "d", "configuration.xml")));
+            Assert.True(FileDirectory.CreateFolderPath("configuration.xml"));
         }
 
         [Fact]
@@ -54,6 +55,9 @@ namespace AutoUpgradeUtils.Tests
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(root, "to", "a.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(root, "to", "sub", "inner", "b.txt")));
+
+            FileDirectory.CopyDirectory(Path.Combine(root, "from"), Path.Combine(root, "v1.2"));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(root, "v1.2", "a.txt")));
 
             FileDirectory.CopyDirectory(Path.Combine(root, "missing"), Path.Combine(root, "none"));
             Assert.False(Directory.Exists(Path.Combine(root, "none")));

@@ -82,7 +82,7 @@ namespace AutoUpgradeUtils.Tests
         [Fact]
         public void SaveVersionInfo_ReadsBack()
         {
-            VersionInfo info = new VersionInfo { VersionCode = 120, Version = "1.2.0", ClientType = "MobileClient", IsPub = "0",
+            VersionInfo info = new VersionInfo { VersionCode = 120, Version = "1.2.0", ClientType = "MobileClient", ClientVersionId = "mc-120", IsPub = "0",
                 InstalResult = InstalResult.Fail, ClientName = "移动客户端", UpgradeDescription = "说明" };
             info.PackageConfigInfo.Add(new PackageVersionInfo { VersionCode = 3, Type = "Runtime", MD5 = "abc", Size = 2048 });
             info.KillProcessList.Add("MobileClient");
@@ -92,8 +92,8 @@ namespace AutoUpgradeUtils.Tests
             Assert.True(VersionInfo.SaveVersionInfo(info, file));
             VersionInfo read = VersionInfo.GetCurrentVersionInfo(file);
 
-            Assert.Equal((120, "1.2.0", "MobileClient", "0", InstalResult.Fail, "移动客户端", "说明"),
-                (read.VersionCode, read.Version, read.ClientType, read.IsPub, read.InstalResult, read.ClientName, read.UpgradeDescription));
+            Assert.Equal((120, "1.2.0", "MobileClient", "mc-120", "0", InstalResult.Fail, "移动客户端", "说明"),
+                (read.VersionCode, read.Version, read.ClientType, read.ClientVersionId, read.IsPub, read.InstalResult, read.ClientName, read.UpgradeDescription));
             PackageVersionInfo package = Assert.Single(read.PackageConfigInfo);
             Assert.Equal((3, "Runtime", "abc", 2048L), (package.VersionCode, package.Type, package.MD5, package.Size));
             Assert.Equal(new[] { "MobileClient" }, read.KillProcessList);
