@@ -61,6 +61,19 @@ namespace AutoUpgradeUtils.Tests
             ConfigurationManager.RefreshSection("appSettings");
         }
 
+        /// <summary>
+        /// 检查读出的版本信息：各字段、唯一的包、要杀死的进程和要运行的应用
+        /// </summary>
+        private static void AssertReadBack(VersionInfo info, (int, string, string, string, string, InstalResult, string, string) expected, (int, string, string, long) expectedPackage)
+        {
+            Assert.Equal(expected,
+                (info.VersionCode, info.Version, info.ClientType, info.ClientVersionId, info.IsPub, info.InstalResult, info.ClientName, info.UpgradeDescription));
+            PackageVersionInfo package = Assert.Single(info.PackageConfigInfo);
+            Assert.Equal(expectedPackage, (package.VersionCode, package.Type, package.MD5, package.Size));
+            Assert.Equal(new[] { "MobileClient" }, info.KillProcessList);
+            Assert.Equal(new[] { "MobileClient.exe" }, info.RunAppList);
+        }
+
         [Fact]
         public void GetCurrentVersionInfo_ReadsConfiguration()
         {
@@ -70,12 +83,7 @@ namespace AutoUpgradeUtils.Tests
 
             VersionInfo info = VersionInfo.GetCurrentVersionInfo(file);
 
-            Assert.Equal((110, "1.1.0", "MobileClient", "mc-110", "0", InstalResult.Fail, "移动客户端", "说明"),
-                (info.VersionCode, info.Version, info.ClientType, info.ClientVersionId, info.IsPub, info.InstalResult, info.ClientName, info.UpgradeDescription));
-            PackageVersionInfo package = Assert.Single(info.PackageConfigInfo);
-            Assert.Equal((110, "Client", "abc", 1024L), (package.VersionCode, package.Type, package.MD5, package.Size));
-            Assert.Equal(new[] { "MobileClient" }, info.KillProcessList);
-            Assert.Equal(new[] { "MobileClient.exe" }, info.RunAppList);
+            AssertReadBack(info, (110, "1.1.0", "MobileClient", "mc-110", "0", InstalResult.Fail, "移动客户端", "说明"), (110, "Client", "abc", 1024L));
             Assert.Null(VersionInfo.GetCurrentVersionInfo(Path.Combine(root, "missing", "configuration.xml")));
         }
 
@@ -92,12 +100,7 @@ namespace AutoUpgradeUtils.Tests
             Assert.True(VersionInfo.SaveVersionInfo(info, file));
             VersionInfo read = VersionInfo.GetCurrentVersionInfo(file);
 
-            Assert.Equal((120, "1.2.0", "MobileClient", "mc-120", "0", InstalResult.Fail, "移动客户端", "说明"),
-                (read.VersionCode, read.Version, read.ClientType, read.ClientVersionId, read.IsPub, read.InstalResult, read.ClientName, read.UpgradeDescription));
-            PackageVersionInfo package = Assert.Single(read.PackageConfigInfo);
-            Assert.Equal((3, "Runtime", "abc", 2048L), (package.VersionCode, package.Type, package.MD5, package.Size));
-            Assert.Equal(new[] { "MobileClient" }, read.KillProcessList);
-            Assert.Equal(new[] { "MobileClient.exe" }, read.RunAppList);
+            AssertReadBack(read, (120, "1.2.0", "MobileClient", "mc-120", "0", InstalResult.Fail, "移动客户端", "说明"), (3, "Runtime", "abc", 2048L));
         }
 
         [Fact]
