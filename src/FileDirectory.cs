@@ -19,12 +19,12 @@ namespace AutoUpgradeUtils
         {
             bool rtResult = false;
             string strFolder = string.Empty;
-            string[] arryDot = path.Split(Path.DirectorySeparatorChar);
-            if (arryDot[arryDot.Length - 1].Contains("."))
+            string[] pathSegments = path.Split(Path.DirectorySeparatorChar);
+            if (pathSegments[pathSegments.Length - 1].Contains("."))
             {
-                for (int i = 0; i < arryDot.Length - 1; i++)
+                for (int i = 0; i < pathSegments.Length - 1; i++)
                 {
-                    strFolder += arryDot[i] + Path.DirectorySeparatorChar;
+                    strFolder += pathSegments[i] + Path.DirectorySeparatorChar;
                 }
             }
             else
@@ -84,11 +84,11 @@ namespace AutoUpgradeUtils
             }
 
             string[] files = Directory.GetFiles(fromDir);
-            foreach (string formFileName in files)
+            foreach (string fromFileName in files)
             {
-                string fileName = Path.GetFileName(formFileName);
+                string fileName = Path.GetFileName(fromFileName);
                 string toFileName = Path.Combine(toDir, fileName);
-                File.Copy(formFileName, toFileName, true);
+                File.Copy(fromFileName, toFileName, true);
             }
 
             string[] fromDirs = Directory.GetDirectories(fromDir);

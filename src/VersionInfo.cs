@@ -410,9 +410,9 @@ namespace AutoUpgradeUtils
             versionCodeAttr.Value = versionCode;
             updateres_api.Attributes.Append(versionCodeAttr);
 
-            XmlAttribute forUpdateAttr = doc.CreateAttribute("forceupdate");
-            forUpdateAttr.Value = versionInfo.ForceUpdate.ToString();
-            updateres_api.Attributes.Append(forUpdateAttr);
+            XmlAttribute forceUpdateAttr = doc.CreateAttribute("forceupdate");
+            forceUpdateAttr.Value = versionInfo.ForceUpdate.ToString();
+            updateres_api.Attributes.Append(forceUpdateAttr);
 
             if (!string.IsNullOrEmpty(versionInfo.Version))
             {
@@ -573,18 +573,18 @@ namespace AutoUpgradeUtils
                         rtMVersion.InstalResult = InstalResult.Null;
                     }
                 }   
-                XmlNodeList updatesChileds = updates[0].ChildNodes;
-                for (int i = 0; i < updatesChileds.Count; i++)
+                XmlNodeList updatesChildren = updates[0].ChildNodes;
+                for (int i = 0; i < updatesChildren.Count; i++)
                 {
-                    if (updatesChileds[i].Name == "name")
+                    if (updatesChildren[i].Name == "name")
                     {
-                        rtMVersion.ClientName = updatesChileds[i].InnerText;
+                        rtMVersion.ClientName = updatesChildren[i].InnerText;
                     }
-                    else if (updatesChileds[i].Name == "Packages")
+                    else if (updatesChildren[i].Name == "Packages")
                     {
                         
                         //获取更新包配置集合
-                        XmlNodeList packs = updatesChileds[i].ChildNodes;
+                        XmlNodeList packs = updatesChildren[i].ChildNodes;
                         foreach (XmlNode package in packs)
                         {
                             PackageVersionInfo packConfig = new PackageVersionInfo();
@@ -614,29 +614,29 @@ namespace AutoUpgradeUtils
                             rtMVersion.PackageConfigInfo.Add(packConfig);
                         }
                     }
-                    else if (updatesChileds[i].Name == "KillProcess")
+                    else if (updatesChildren[i].Name == "KillProcess")
                     {
                         //获取进程
-                        XmlNodeList processes = updatesChileds[i].ChildNodes;
+                        XmlNodeList processes = updatesChildren[i].ChildNodes;
 
                         foreach (XmlNode processNode in processes)
                         {
                             rtMVersion.KillProcessList.Add(processNode.InnerText);
                         }
                     }
-                    else if (updatesChileds[i].Name == "RunApp")
+                    else if (updatesChildren[i].Name == "RunApp")
                     {
                         //获取需要运行的应用
-                        XmlNodeList apps = updatesChileds[i].ChildNodes;
+                        XmlNodeList apps = updatesChildren[i].ChildNodes;
 
                         foreach (XmlNode appNode in apps)
                         {
                             rtMVersion.RunAppList.Add(appNode.InnerText);
                         }
                     }
-                    else if (updatesChileds[i].Name == "upgradeDescription")
+                    else if (updatesChildren[i].Name == "upgradeDescription")
                     {
-                        rtMVersion.UpgradeDescription = updatesChileds[i].InnerText;
+                        rtMVersion.UpgradeDescription = updatesChildren[i].InnerText;
                     }
                 }
             }
