@@ -488,8 +488,7 @@ namespace AutoUpgradeUtils
             foreach (string process in versionInfo.KillProcessList)
             {
                 XmlElement Process = doc.CreateElement("Process");
-                XmlCDataSection cdata3 = doc.CreateCDataSection(process);
-                Process.AppendChild(cdata3);
+                Process.AppendChild(doc.CreateCDataSection(process));
                 KillProcess.AppendChild(Process);
             }
             updateres_api.AppendChild(KillProcess);
@@ -498,8 +497,7 @@ namespace AutoUpgradeUtils
             foreach (string app in versionInfo.RunAppList)
             {
                 XmlElement appElement = doc.CreateElement("App");
-                XmlCDataSection cdata4 = doc.CreateCDataSection(app);
-                appElement.AppendChild(cdata4);
+                appElement.AppendChild(doc.CreateCDataSection(app));
                 RunApp.AppendChild(appElement);
             }
             updateres_api.AppendChild(RunApp);
@@ -653,12 +651,6 @@ namespace AutoUpgradeUtils
             VersionInfo rtMVersion = null;
             try 
             {
-                //获取更新列表  
-                List<VersionInfo> pkgList = new List<VersionInfo>();
-
-                //更新服务器节点
-                XmlNodeList xmlNodeList = xmlDoc.SelectNodes("/fbs-api/updates");
-
                 //更新包节点
                 XmlNodeList packages = xmlDoc.SelectNodes("/fbs-api/updates/package");
 
@@ -723,7 +715,6 @@ namespace AutoUpgradeUtils
                         }
 
                     }
-                    pkgList.Add(info);
 
                     //获取最新的版本
                     if (rtMVersion == null)
